@@ -225,8 +225,9 @@ namespace Clients.General.Tests
         {
             LoggedLine("missing", new LoggingSettings { SentryHandling = sentry, ExceptionHandling = exception });
 
-            Assert.Equal(level, Single().Level);
-            Assert.Equal(withException, Single().Exception != null);
+            var logEvent = Single();
+            Assert.Equal(level, logEvent.Level);
+            Assert.Equal(withException, logEvent.Exception != null);
         }
 
         [Fact]
