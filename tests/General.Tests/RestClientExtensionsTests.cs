@@ -150,9 +150,19 @@ namespace Clients.General.Tests
             _client.CachedExecute<Item>(new RestRequest("item").AddParameter("q", "2"), _logger, cache, expires);
             Assert.Equal(2, _server.Hits);
 
+            foreach (var other in new[]
+            {
+                new RestRequest("item").AddParameter("r", "1"),
+                new RestRequest("item").AddParameter("a", "1").AddParameter("b", "2"),
+                new RestRequest("item").AddParameter("a", "2").AddParameter("b", "1"),
+                new RestRequest("item", Method.Post).AddParameter("q", "1")
+            })
+                _client.CachedExecute<Item>(other, _logger, cache, expires);
+            Assert.Equal(6, _server.Hits);
+
             _client.CachedExecute<Item>(new RestRequest("missing"), _logger, cache, expires);
             _client.CachedExecute<Item>(new RestRequest("missing"), _logger, cache, expires);
-            Assert.Equal(4, _server.Hits);
+            Assert.Equal(8, _server.Hits);
         }
 
         [Theory]

@@ -120,7 +120,8 @@ namespace Clients.General.Extensions
             if (client == null)
                 throw new ArgumentNullException(nameof(client));
 
-            cacheKey = cacheKey ?? $"{request.Resource}-{request.Parameters?.Sum(item => (long)item.Value.GetHashCode())}";
+            cacheKey = cacheKey ?? $"{request.Method}-{request.Resource}-" +
+                JsonConvert.SerializeObject(request.Parameters?.Select(item => new { item.Name, item.Value }));
 
             RestResponse<T> result = null;
             RestResponse<T> response;
