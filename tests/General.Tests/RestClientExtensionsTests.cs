@@ -100,6 +100,7 @@ namespace Clients.General.Tests
             var response = ClosedPortClient().SafeExecute<Item>(new RestRequest("item"), _logger, 2, 0);
 
             AssertRetriedTwice(response);
+            Assert.Equal(0, (int)ClosedPortClient().SafeExecute<Item>(new RestRequest("item"), null, 1, 0).StatusCode);
         }
 
         [Fact]
@@ -108,6 +109,7 @@ namespace Clients.General.Tests
             var response = ClosedPortClient().SafeExecute(new RestRequest("item"), _logger, 2, 0);
 
             AssertRetriedTwice(response);
+            Assert.Equal(0, (int)ClosedPortClient().SafeExecute(new RestRequest("item"), null, 1, 0).StatusCode);
         }
 
         private static RestClient ClosedPortClient(bool throwOnAnyError = false)

@@ -85,7 +85,7 @@ namespace Clients.General.Extensions
                     item => TimeSpan.FromSeconds(sleepSeconds),
                     (restResponse, timeSpan, retryNumber, context) =>
                     {
-                        logger.Information(
+                        logger?.Information(
                             "Request failed. HttpStatusCode={StatusCode}. Waiting {TimeSpan} before retrying. " +
                             "Attempt number {RetryNumber}. Uri={ResponseUri}; RequestResponse={Content}",
                             restResponse.Result.StatusCode, timeSpan, retryNumber, restResponse.Result.ResponseUri,
@@ -104,7 +104,7 @@ namespace Clients.General.Extensions
                     item => TimeSpan.FromSeconds(sleepSeconds),
                     (restResponse, timeSpan, retryNumber, context) =>
                     {
-                        logger.Information(
+                        logger?.Information(
                             "Request failed. HttpStatusCode={StatusCode}. Waiting {TimeSpan} before retrying. " +
                             "Attempt number {RetryNumber}. Uri={ResponseUri}; RequestResponse={Content}",
                             restResponse.Result.StatusCode, timeSpan, retryNumber, restResponse.Result.ResponseUri,
