@@ -207,13 +207,13 @@ namespace Clients.General.Extensions
 
                 var args = new LoggingArgs()
                 {
-                    RestClient = client ?? null,
-                    RestRequest = request ?? null,
-                    RestResponse = response ?? null,
+                    RestClient = client,
+                    RestRequest = request,
+                    RestResponse = response,
                     Parameters = parameters ?? "",
                     Headers = headers ?? "",
                     Body = body ?? "",
-                    Error = response.ErrorException ?? null,
+                    Error = response.ErrorException,
                     StopWatch = stopwatch,
                     ErrorMessage = response.ErrorMessage ?? "",
                     Content = response.Content?.Trim(),
@@ -259,11 +259,11 @@ namespace Clients.General.Extensions
             #region [Lite Block]
                 
             logString.AppendFormat("[{0}] {1} {2} ({3}) {4} ms",
-                Enum.GetName(typeof(Method), args.RestRequest.Method).ToUpper() ?? "",
-                args.RestClient.BuildUri(args.RestRequest).AbsolutePath ?? "",
+                Enum.GetName(typeof(Method), args.RestRequest.Method).ToUpper(),
+                args.RestClient.BuildUri(args.RestRequest).AbsolutePath,
                 Enum.GetName(typeof(HttpStatusCode), args.RestResponse.StatusCode) ?? "",
-                ((int)args.RestResponse.StatusCode).ToString() ?? "",
-                args.StopWatch.ElapsedMilliseconds.ToString("#.###") ?? "");
+                ((int)args.RestResponse.StatusCode).ToString(),
+                args.StopWatch.ElapsedMilliseconds.ToString("#.###"));
 
             if (settings.LoggingFormat == LoggingType.Lite)
             {
