@@ -270,13 +270,13 @@ namespace Clients.General.Extensions
                 return logString.ToString();
             }
             #endregion
-            logString.AppendFormat(" Extended info:");
+            logString.Append(" Extended info:");
             #region [Block Request]
             
             if (settings.ResourceHandling != HandlingType.None || settings.ParametersHandling != HandlingType.None ||
                 settings.HeadersHandling != HandlingType.None || settings.BodyHandling != HandlingType.None)
             {
-                logString.AppendFormat(" \n[Request]", args.ResponseUri ?? "");
+                logString.Append(" \n[Request]");
             }
             
             if (settings.ResourceHandling == HandlingType.Include)
@@ -325,7 +325,7 @@ namespace Clients.General.Extensions
             if (settings.ResponseUriHandling != HandlingType.None || 
                 settings.ErrorMessageHandling != HandlingType.None || settings.ContentHandling != HandlingType.None)
             {
-                logString.AppendFormat(" \n[Response]", args.ResponseUri ?? "");
+                logString.Append(" \n[Response]");
             }
             
             if (settings.ResponseUriHandling == HandlingType.Include)
