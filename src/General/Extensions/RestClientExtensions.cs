@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Polly;
 using RestSharp;
 using Serilog;
-using Formatting = Newtonsoft.Json.Formatting;
 
 namespace Clients.General.Extensions
 {
@@ -203,7 +202,7 @@ namespace Clients.General.Extensions
                     }));
 
                 var body = JsonConvert.SerializeObject(request.Parameters?.Where(i => i.Type == ParameterType.RequestBody)
-                    .Select(item => (item.Name, item.Value)).FirstOrDefault().Item2);
+                    .Select(item => item.Value).FirstOrDefault());
 
                 var args = new LoggingArgs()
                 {
